@@ -1,0 +1,9 @@
+using System;
+
+[Serializable]
+public class WorldData
+{
+    public string world_name;
+    public string difficulty;
+    public PlayerData[] players;
+}
