@@ -15,6 +15,9 @@ public class GameManager : MonoBehaviour
 	[SerializeField]
 	private int serverPort;
 
+	[SerializeField]
+	private string publicIPServiceURL = "https://ipv4.icanhazip.com";
+
 	[Header("Other")]
 
 	[SerializeField]
@@ -75,6 +78,8 @@ public class GameManager : MonoBehaviour
 		else
 		{
 			client.ConnectToServer(serverIP, serverPort);
+
+			invalidServerPanel.SetActive(!client.IsConnected);
 		}
     }
 
@@ -219,7 +224,7 @@ public class GameManager : MonoBehaviour
 		{
 			using (WebClient client = new WebClient())
 			{
-                publicIP = client.DownloadString("https://ipv4.icanhazip.com").Trim();
+                publicIP = client.DownloadString(publicIPServiceURL).Trim();
             }
 		}
 		catch (System.Exception ex)

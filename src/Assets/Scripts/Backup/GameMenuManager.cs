@@ -100,7 +100,7 @@ public class GameMenuManager : MonoBehaviour
 
 					if(Command(chatTMPInputField.text) != null)
 					{
-                        chatPanelText.text += Command(chatTMPInputField.text);
+                        GameManager.gameState.ChatText += Command(chatTMPInputField.text);
                     }
 				}
 			}
@@ -247,7 +247,7 @@ public class GameMenuManager : MonoBehaviour
 			case "/chat":
 				return GameManager.gameState.ChatText;
             case "/players":
-				return gameManager.GetServer().GetClients().ToString();
+				return string.Join("\n", gameManager.GetServer().GetClients().ConvertAll(client => client.Client.RemoteEndPoint.ToString()));
 			default:
 				return null;
         }

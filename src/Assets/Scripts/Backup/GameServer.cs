@@ -16,6 +16,9 @@ public class GameServer
     private readonly List<TcpClient> clients = new List<TcpClient>();
     private readonly object clientLock = new object();
 
+    // Where the server listens for clients; the example and the tests set it to 127.0.0.1
+    public static IPAddress listenAddress = IPAddress.Any;
+
     public void StartServer(string ip, int port)
     {
         if (isRunning)
@@ -77,7 +80,7 @@ public class GameServer
     {
         try
         {
-            server = new TcpListener(IPAddress.Any, port);
+            server = new TcpListener(listenAddress, port);
             server.Start();
             Debug.Log("Server started, waiting for clients...");
             GameManager.gameState.ChatText += "Server started, waiting for clients...";

@@ -156,7 +156,7 @@ public class SingleplayerMenuManager : MonoBehaviour
     public void CreateNewWorld()
     {
         string worldName = worldNameInputField.text;
-        string filePath = Path.Combine("Assets/AppData/WorldSaves", worldName + ".json");
+        string filePath = Path.Combine(Application.streamingAssetsPath, "AppData/WorldSaves", worldName + ".json");
 
         // Check for empty string
         if (worldName == "")
@@ -197,7 +197,7 @@ public class SingleplayerMenuManager : MonoBehaviour
     public void EditWorld()
     {
         string worldName = editWorldNameInputField.text;
-        string filePath = Path.Combine("Assets/AppData/WorldSaves", worldName + ".json");
+        string filePath = Path.Combine(Application.streamingAssetsPath, "AppData/WorldSaves", worldName + ".json");
 
         // Check for duplicate world name
         if (File.Exists(filePath))
