@@ -69,6 +69,13 @@ public class JobTests : IDisposable
         return Encoding.ASCII.GetString(buffer, 0, client.GetStream().Read(buffer, 0, buffer.Length));
     }
 
+    static string SendName(TcpClient client, string name)
+    {
+        byte[] message = Encoding.ASCII.GetBytes("PLAYERNAME:" + name);
+        client.GetStream().Write(message, 0, message.Length);
+        return Receive(client);
+    }
+
     [Fact]
     public void ChoosingANameWritesItAndOpensTheMainMenu()
     {
@@ -203,10 +210,8 @@ public class JobTests : IDisposable
             using (var first = new TcpClient("127.0.0.1", port))
             using (var second = new TcpClient("127.0.0.1", port))
             {
-                first.GetStream().Write(Encoding.ASCII.GetBytes("PLAYERNAME:Ada"), 0, 14);
-                Assert.Equal("PlayerNameReceived", Receive(first));
-                second.GetStream().Write(Encoding.ASCII.GetBytes("PLAYERNAME:Bo"), 0, 13);
-                Assert.Equal("PlayerNameReceived", Receive(second));
+                Assert.Equal("PlayerNameReceived", SendName(first, "Ada"));
+                Assert.Equal("PlayerNameReceived", SendName(second, "Bo"));
                 string chat = string.Join("\n", Run("key Return", "type chatTMPInputField /players", "key Return", "show"));
                 Assert.Contains("Server started", chat);
                 Assert.Contains($"Client connected: {second.Client.LocalEndPoint}", chat);
