@@ -98,10 +98,10 @@ public static class Program
         foreach (GameObject obj in Engine.objects.Where(g => g.activeInHierarchy))
         {
             shown.Append(obj.name);
-            shown.Append(obj.GetComponent<TMP_Text>() ? ": " + obj.GetComponent<TMP_Text>().text : "");
-            shown.Append(obj.GetComponent<TMP_InputField>() ? ": " + obj.GetComponent<TMP_InputField>().text : "");
-            shown.Append(obj.GetComponent<Button>() ? (obj.GetComponent<Button>().interactable ? " (interactable)" : " (not interactable)") : "");
-            shown.Append(obj.tag == "Player" ? " at " + obj.transform.position : "");
+            if (obj.GetComponent<TMP_Text>() is TMP_Text label) shown.Append(": " + label.text);
+            if (obj.GetComponent<TMP_InputField>() is TMP_InputField input) shown.Append(": " + input.text);
+            if (obj.GetComponent<Button>() is Button button) shown.Append(button.interactable ? " (interactable)" : " (not interactable)");
+            if (obj.tag == "Player") shown.Append(" at " + obj.transform.position);
             shown.AppendLine();
         }
         return shown.ToString();
