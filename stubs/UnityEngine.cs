@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the members that the game's scripts call, and the least that the example
-// host needs to play Unity's part (a scene's objects, Awake, Start, FixedUpdate, Update, Destroy, scene loading).
+// host needs to play Unity's part (a scene's objects, Awake, Start, FixedUpdate, Update, Destroy, OnDestroy, scene loading).
 // No renderer, no physics, no window.
 using System;
 using System.Collections;
@@ -239,7 +239,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> destroyed = new List<GameObject>();
         internal static string nextScene;
 
-        // Destroys the scene's objects, builds the named scene and runs Awake on its scripts.
+        // Destroys the scene's objects (OnDestroy), builds the named scene and runs Awake on its scripts.
         public static void LoadScene(string name)
         {
             foreach (GameObject obj in objects.ToList()) Kill(obj);
@@ -286,6 +286,7 @@ namespace UnityEngine
 
         static void Kill(GameObject obj)
         {
+            foreach (MonoBehaviour behaviour in obj.GetComponents<MonoBehaviour>()) Call(behaviour, "OnDestroy");
             obj.destroyed = true;
             obj.components.ForEach(component => component.destroyed = true);
             foreach (Transform child in obj.transform) Kill(child.gameObject);

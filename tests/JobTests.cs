@@ -137,13 +137,14 @@ public class JobTests : IDisposable
     [Fact]
     public void EditingAWorldReplacesItsFile()
     {
-        World("Alpha");
+        World("Alpha", 2);
         string[] shown = Named("click OpenSingleplayerMenuOnClick", "click UpdateSelectedWorldSaveOnClick Alpha", "click EditSelectedWorldOnClick",
             "type editWorldNameInputField Beta", "click CycleDifficulty", "click EditWorld", "show");
         Assert.Contains("worldSaveNameText: Beta", shown);
         Assert.DoesNotContain("worldSaveNameText: Alpha", shown);
         Assert.False(File.Exists(AppData("WorldSaves/Alpha.json")));
-        Assert.Equal("Easy", Saved<WorldData>("WorldSaves/Beta.json").difficulty);
+        WorldData world = Saved<WorldData>("WorldSaves/Beta.json");
+        Assert.Equal(("Beta", "Easy", 2f), (world.world_name, world.difficulty, world.players.Single().position.y));
     }
 
     [Fact]
@@ -217,10 +218,14 @@ public class JobTests : IDisposable
                 Assert.Contains($"Client connected: {second.Client.LocalEndPoint}", chat);
                 Assert.Contains($"/players\n{first.Client.LocalEndPoint}\n{second.Client.LocalEndPoint}", chat);
             }
+            Run("click SaveAndQuitOnClick", "click OpenMultiplayerMenuOnClick", "click UpdateSelectedServerOnClick Local", "click HostServerOnClick",
+                "click UpdateSelectedWorldSaveOnClick Alpha", "click PlaySelectedWorldOnClick");
+            Assert.True(SpinWait.SpinUntil(() => GameManager.gameState.ChatText?.Contains("Server started") == true, 5000));
         }
         finally
         {
             server.StopServer();
+            UnityEngine.Object.FindFirstObjectByType<GameManager>()?.GetServer()?.StopServer();
         }
     }
 
@@ -230,13 +235,16 @@ public class JobTests : IDisposable
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Servers("Home", $"localhost:{((IPEndPoint)listener.LocalEndpoint).Port}");
-        string[] shown = Named("click OpenMultiplayerMenuOnClick", "click UpdateSelectedServerOnClick Home", "click JoinServerOnClick", "show");
+        World("Alpha");
+        string[] shown = PlayAlpha("click SaveAndQuitOnClick", "click OpenMultiplayerMenuOnClick", "click UpdateSelectedServerOnClick Home", "click JoinServerOnClick", "show");
         using (TcpClient joined = listener.AcceptTcpClient())
             Assert.Equal("Hello, server!", Receive(joined));
         listener.Stop();
         Assert.Contains("GameManager", shown);
         Assert.DoesNotContain("invalidServerPanel", shown);
         Assert.Contains("playerMenu", Run("hold F4 2", "show"));
+        Run("hold W 10", "wait 0.2", "click SaveAndQuitOnClick");
+        Assert.Equal(0, Saved<GameStateData>("WorldSaves/Alpha.json").players.Single().position.y);
     }
 
     [Fact]
@@ -250,6 +258,12 @@ public class JobTests : IDisposable
         Assert.Contains("chatPanel", Run("wait 2.9", "show"));
         Assert.DoesNotContain("chatPanel", Run("wait 0.1", "show"));
         Assert.Equal(2, Run("key Return", "type chatTMPInputField /chat", "key Return", "show").Count(line => line.StartsWith("----- Game State")));
+        TextWriter console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        Run("key Return", "type chatTMPInputField /players", "key Return");
+        Console.SetOut(console);
+        Assert.DoesNotContain("Exception", log.ToString());
     }
 
     [Fact]
@@ -292,6 +306,8 @@ public class JobTests : IDisposable
         Assert.Contains("duplicatePanel", Run("click DeactivatePanelsOnClick", "type worldNameInputField Alpha", "click CreateNewWorld", "show"));
         Assert.Contains("duplicatePanel", Run("click DeactivatePanelsOnClick", "click OpenSelectWorldMenuOnClick", "click UpdateSelectedWorldSaveOnClick Alpha",
             "click EditSelectedWorldOnClick", "click EditWorld", "show"));
+        Assert.Contains("emptyPanel", Run("click DeactivatePanelsOnClick", "type editWorldNameInputField", "click EditWorld", "show"));
+        Assert.True(File.Exists(AppData("WorldSaves/Alpha.json")));
 
         Run("click OpenMultiplayerMenuOnClick", "click OpenAddServerMenuOnClick", "type serverNameInputField Club", "click AddServerOnClick");
         Assert.Single(Saved<ServerList>("ServerList.json").server_list);

@@ -96,6 +96,11 @@ public class GameManager : MonoBehaviour
 		}
 	}
 
+	private void OnDestroy()
+	{
+		server?.StopServer();
+	}
+
 	[System.Serializable]
 	public class GameStateData
 	{
@@ -111,6 +116,7 @@ public class GameManager : MonoBehaviour
         // Check if the world name is provided
         if (string.IsNullOrEmpty(worldName))
         {
+            gameState = new GameState();
             return;
         }
 

@@ -247,6 +247,11 @@ public class GameMenuManager : MonoBehaviour
 			case "/chat":
 				return GameManager.gameState.ChatText;
             case "/players":
+				if (gameManager.GetServer() == null)
+				{
+					return null;
+				}
+
 				return string.Join("\n", gameManager.GetServer().GetClients().ConvertAll(client => client.Client.RemoteEndPoint.ToString()));
 			default:
 				return null;

@@ -29,8 +29,7 @@ public class PlayerController : MonoBehaviour
         {
             HandleMovement();
         }
-
-        if (PlayerPrefs.GetInt("ChatState") == 0)
+        else if (PlayerPrefs.GetInt("ChatState") == 0)
         {
             if (playerName.Equals(configPlayerName))
             {

@@ -199,6 +199,14 @@ public class SingleplayerMenuManager : MonoBehaviour
         string worldName = editWorldNameInputField.text;
         string filePath = Path.Combine(Application.streamingAssetsPath, "AppData/WorldSaves", worldName + ".json");
 
+        // Check for empty string
+        if (worldName == "")
+        {
+            Debug.Log("Empty World Name");
+            emptyPanel.SetActive(true);
+            return;
+        }
+
         // Check for duplicate world name
         if (File.Exists(filePath))
         {
@@ -207,13 +215,17 @@ public class SingleplayerMenuManager : MonoBehaviour
             return;
         }
 
+        // Keep the selected world's difficulty and players under the new name
+        string selectedFilePath = Path.Combine(Application.streamingAssetsPath, "AppData/WorldSaves", PlayerPrefs.GetString("SelectedWorldSave") + ".json");
+        WorldData selectedWorldData = JsonUtility.FromJson<WorldData>(File.ReadAllText(selectedFilePath));
+
         // Create a new WorldData object
         Debug.Log("Edited World: " + worldName);
         WorldData worldData = new WorldData
         {
             world_name = worldName,
-            difficulty = GetDifficulty(),
-            players = new PlayerData[] { new PlayerData(GetPlayerName(), new Position(0f, 0f, 0f)) }
+            difficulty = selectedWorldData.difficulty,
+            players = selectedWorldData.players
         };
 
         string json = JsonUtility.ToJson(worldData, true);
