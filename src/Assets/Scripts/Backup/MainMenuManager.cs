@@ -115,9 +115,9 @@ public class MainMenuManager : MonoBehaviour
 
             loadedData.player_name = newName;
 
-            string json2 = JsonUtility.ToJson(loadedData, true);
+            string updatedJson = JsonUtility.ToJson(loadedData, true);
 
-            File.WriteAllText(filePath, json2);
+            File.WriteAllText(filePath, updatedJson);
 
             Debug.Log($"Player name updated to: {newName}");
             SwitchToMenu(mainMenu);
