@@ -211,7 +211,7 @@ public class GameMenuManager : MonoBehaviour
 	private double GetFPS()
 	{
 		deltaTime += (Time.deltaTime - deltaTime) * 0.001f;
-		return (int)Math.Round((double)1 / deltaTime, 0);
+		return (int)Math.Round(1.0 / deltaTime, 0);
 	}
 
 	private string GetPlayerName()
@@ -233,7 +233,7 @@ public class GameMenuManager : MonoBehaviour
 			case "/help":
                 return "----- List of Commands -----\n/help\n/gamestate\n/chat\n/players";
             case "/gamestate":
-				List<PlayerData> playerDataList = GameManager.gameState.playerList;;
+				List<PlayerData> playerDataList = GameManager.gameState.playerList;
 
                 string gameState = "----- Game State -----\n";
 
