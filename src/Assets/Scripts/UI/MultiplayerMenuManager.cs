@@ -128,9 +128,9 @@ public class MultiplayerMenuManager : MonoBehaviour
         serverAddressInputField.text = "";
     }
 
-    private void ToggleButtons(bool toggle)
+    private void ToggleButtons(bool disable)
     {
-        if (toggle)
+        if (disable)
         {
             joinServerButton.interactable = false;
             editButton.interactable = false;

@@ -137,9 +137,9 @@ public class SingleplayerMenuManager : MonoBehaviour
         contentRect.sizeDelta = new Vector2(contentRect.sizeDelta.x, newHeight);
     }
 
-    private void ToggleButtons(bool toggle)
+    private void ToggleButtons(bool disable)
     {
-        if (toggle)
+        if (disable)
         {
             playSelectedWorldButton.interactable = false;
             editButton.interactable = false;
