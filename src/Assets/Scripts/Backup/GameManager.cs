@@ -101,14 +101,6 @@ public class GameManager : MonoBehaviour
 		server?.StopServer();
 	}
 
-	[System.Serializable]
-	public class GameStateData
-	{
-		public string world_name;
-		public string difficulty;
-		public List<PlayerData> players;
-	}
-
 	public void LoadWorldData()
 	{
         string worldName = PlayerPrefs.GetString("SelectedWorldSave");
